@@ -31,7 +31,7 @@ namespace TBNetlib {
     }
     public class TBClient1 : ITBClient {
         #region 定数
-        const String strURL    = "https://api.cloudbackup.example/";
+        static readonly String strURL = Environment.GetEnvironmentVariable( "TBNETLIB_URL" ) ?? "https://api.cloudbackup.example/";
         const string APIERR_SERVER		        = "0";	
         const string APIERR_NOERROR		        = "1";	
         const string APIERR_USER_CHECK		    = "2";	
