@@ -309,7 +309,8 @@ namespace TBNetlib {
             m_errorMsg = DownloadFile( strEncFile, strURL + "cloudBackUp/restore/", keyList, valList, keyCount );
 
             if( System.IO.File.Exists( strEncFile ) == false ) {
-                m_errorMsg = "ファイルのダウンロードに失敗しました";
+                if( m_errorMsg == "" )
+                    m_errorMsg = "ファイルのダウンロードに失敗しました";
                 return false;
             }
 
@@ -411,40 +412,48 @@ namespace TBNetlib {
             // 出力ファイルパス
             String strFilePath = System.IO.Path.Combine( System.IO.Path.GetDirectoryName( FilePath ), System.IO.Path.GetFileNameWithoutExtension( FilePath ) ) + ".ang";
 
-            using( System.IO.FileStream outStream = new System.IO.FileStream( strFilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write ) ) {
-                using( System.Security.Cryptography.AesManaged aes = new System.Security.Cryptography.AesManaged() ) {
-                    aes.BlockSize = 128;
-                    aes.KeySize   = 128;
-                    aes.Mode      = System.Security.Cryptography.CipherMode.CBC;
-                    aes.Padding   = System.Security.Cryptography.PaddingMode.PKCS7;
+            try {
+                using( System.IO.FileStream outStream = new System.IO.FileStream( strFilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write ) ) {
+                    using( System.Security.Cryptography.AesManaged aes = new System.Security.Cryptography.AesManaged() ) {
+                        aes.BlockSize = 128;
+                        aes.KeySize   = 128;
+                        aes.Mode      = System.Security.Cryptography.CipherMode.CBC;
+                        aes.Padding   = System.Security.Cryptography.PaddingMode.PKCS7;
 
-                    byte[] key = new byte[16];
-                    byte[] pwd = System.Text.Encoding.UTF8.GetBytes( Password );
-                    for( int i = 0; i < key.Length; i++ ) {
-                        if( i < pwd.Length )
-                            key[ i ] = pwd[ i ];
-                        else
-                            key[ i ] = 0;
-                    }
-                    aes.Key = key;
+                        byte[] key = new byte[16];
+                        byte[] pwd = System.Text.Encoding.UTF8.GetBytes( Password );
+                        for( int i = 0; i < key.Length; i++ ) {
+                            if( i < pwd.Length )
+                                key[ i ] = pwd[ i ];
+                            else
+                                key[ i ] = 0;
+                        }
+                        aes.Key = key;
 
-                    byte[] iv = new byte[16];
-                    RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
-                    rng.GetNonZeroBytes( iv );
-                    aes.IV = iv;
+                        byte[] iv = new byte[16];
+                        using( RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider() ) {
+                            rng.GetNonZeroBytes( iv );
+                        }
+                        aes.IV = iv;
 
-                    System.Security.Cryptography.ICryptoTransform encryptor = aes.CreateEncryptor( aes.Key, aes.IV );
-                    using( CryptoStream encStream = new CryptoStream( outStream, encryptor, CryptoStreamMode.Write ) ) {
-                        outStream.Write( iv, 0, 16 );
-                        using( System.IO.Compression.DeflateStream compStream = new System.IO.Compression.DeflateStream( encStream, System.IO.Compression.CompressionMode.Compress ) ) {
-                            using( System.IO.FileStream fileStream = new System.IO.FileStream( FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read ) ) {
-                                while( ( readsize = fileStream.Read( buf, 0, 4096 ) ) > 0 ) {
-                                    compStream.Write( buf, 0, readsize );
+                        System.Security.Cryptography.ICryptoTransform encryptor = aes.CreateEncryptor( aes.Key, aes.IV );
+                        using( CryptoStream encStream = new CryptoStream( outStream, encryptor, CryptoStreamMode.Write ) ) {
+                            outStream.Write( iv, 0, 16 );
+                            using( System.IO.Compression.DeflateStream compStream = new System.IO.Compression.DeflateStream( encStream, System.IO.Compression.CompressionMode.Compress ) ) {
+                                using( System.IO.FileStream fileStream = new System.IO.FileStream( FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read ) ) {
+                                    while( ( readsize = fileStream.Read( buf, 0, 4096 ) ) > 0 ) {
+                                        compStream.Write( buf, 0, readsize );
+                                    }
                                 }
                             }
                         }
                     }
                 }
+            }
+            catch {
+                // 途中まで書いた出力ファイルは残さない
+                System.IO.File.Delete( strFilePath );
+                return "";
             }
 
             return strFilePath;
@@ -530,7 +539,7 @@ namespace TBNetlib {
                 byte[] bFooterBytes = enc.GetBytes( strFooter );
 
                 // アップロードするファイルをFileStream形式で開く
-                System.IO.FileStream upFileStrm = new System.IO.FileStream( fullPath, System.IO.FileMode.Open, System.IO.FileAccess.Read );
+                using System.IO.FileStream upFileStrm = new System.IO.FileStream( fullPath, System.IO.FileMode.Open, System.IO.FileAccess.Read );
 
                 //POST送信するデータの長さを指定
                 req.ContentLength = bHeaderBytes.Length + bFooterBytes.Length + upFileStrm.Length;
@@ -613,7 +622,7 @@ namespace TBNetlib {
 
                 int nI = 0;
                 for( nI = 0; nI < keyCount; nI++ ) {
-                    strSendData += keyList[ nI ] + "=" + valList[ nI ] + ( ( nI < keyCount - 1 ) ? "&" : "" );
+                    strSendData += keyList[ nI ] + "=" + WebUtility.UrlEncode( valList[ nI ] ) + ( ( nI < keyCount - 1 ) ? "&" : "" );
                 }
                 byte[] data = enc.GetBytes( strSendData );
 
@@ -705,7 +714,7 @@ namespace TBNetlib {
                 String strSendData = "";
                 int nI = 0;
                 for( nI = 0; nI < keyCount; nI++ ) {
-                    strSendData += keyList[ nI ] + "=" + valList[ nI ] + ( ( nI < keyCount - 1 ) ? "&" : "" );
+                    strSendData += keyList[ nI ] + "=" + WebUtility.UrlEncode( valList[ nI ] ) + ( ( nI < keyCount - 1 ) ? "&" : "" );
                 }
                 byte[] data = enc.GetBytes( strSendData );
 
@@ -723,7 +732,7 @@ namespace TBNetlib {
                 System.IO.Stream stream         = resp.GetResponseStream();
 
                 // 出力ファイルを開く
-                System.IO.FileStream upFileStrm = new System.IO.FileStream( filename, System.IO.FileMode.Create, System.IO.FileAccess.Write );
+                using System.IO.FileStream upFileStrm = new System.IO.FileStream( filename, System.IO.FileMode.Create, System.IO.FileAccess.Write );
                 // Streamを読み込むためのbyte配列
                 byte[]      readBytes            = new byte[ 1024 ];
                 // Streamを読み込み、ファイルストリームにバイナリ出力
@@ -801,7 +810,7 @@ namespace TBNetlib {
                 string strSendData = "";
                 int nI = 0;
                 for( nI = 0; nI < keyCount; nI++ ) {
-                    strSendData += keyList[ nI ] + "=" + valList[ nI ] + ( nI < keyCount - 1 ? "&" : "" );
+                    strSendData += keyList[ nI ] + "=" + WebUtility.UrlEncode( valList[ nI ] ) + ( nI < keyCount - 1 ? "&" : "" );
                 }
                 byte[] data = enc.GetBytes( strSendData );
 
@@ -869,7 +878,7 @@ namespace TBNetlib {
                 string strSendData = "";
                 var nI = 0;
                 for( nI = 0; nI < keyCount; nI++ ) {
-                    strSendData += keyList[ nI ] + "=" + valList[ nI ] + ( nI < keyCount - 1 ? "&" : "" );
+                    strSendData += keyList[ nI ] + "=" + WebUtility.UrlEncode( valList[ nI ] ) + ( nI < keyCount - 1 ? "&" : "" );
                 }
                 var data = enc.GetBytes( strSendData );
 

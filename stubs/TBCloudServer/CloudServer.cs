@@ -191,12 +191,12 @@ namespace TBCloudStub {
         private static bool IsOverDate( String strEndDate ) {
             return DateTime.ParseExact( strEndDate, "yyyy/MM/dd", CultureInfo.InvariantCulture ) < DateTime.Today;
         }
-        // key=value&key=value (クライアントはエンコードしない)
+        // key=value&key=value (値は URL エンコード)
         private static void ReadForm( String strBody, Dictionary<String, String> param ) {
             foreach( String strPair in strBody.Split( '&' ) ) {
                 int nPos = strPair.IndexOf( '=' );
                 if( nPos > 0 )
-                    param[ strPair.Substring( 0, nPos ) ] = strPair.Substring( nPos + 1 );
+                    param[ strPair.Substring( 0, nPos ) ] = WebUtility.UrlDecode( strPair.Substring( nPos + 1 ) );
             }
         }
         // multipart/form-data を読み、fileData の中身を返す。値の前後の " は取り除く

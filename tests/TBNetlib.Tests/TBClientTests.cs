@@ -52,7 +52,8 @@ namespace TBNetlib.Tests {
             client.softcode = "TB01";
             client.productID = "P100";
             client.serialNo = strSerialNo;
-            client.accessPass = "key-" + strSerialNo;
+            // アクセスキーにはフォームの予約文字を含める
+            client.accessPass = "key&+=%" + strSerialNo;
             return client;
         }
         // 会員登録済みのアカウント
@@ -85,11 +86,13 @@ namespace TBNetlib.Tests {
         [Fact]
         public void ChgacPass_NewKeyWorksOldIsRefused() {
             TBClient1 client = Registered( "SN-CHG" );
-            Assert.True( client.chgacPass( "newkey" ), client.errorMsg );
+            Assert.True( client.chgacPass( "new&key" ), client.errorMsg );
 
             Assert.Equal( "", client.getenddate() );
             Assert.Equal( Msg( "APIERRSTR_PASSWORD" ), client.errorMsg );
-            client.accessPass = "newkey";
+            client.accessPass = "new";
+            Assert.Equal( "", client.getenddate() );
+            client.accessPass = "new&key";
             Assert.Equal( END_DATE, client.getenddate() );
         }
         [Fact]
@@ -201,6 +204,14 @@ namespace TBNetlib.Tests {
             client.srcPath = Path.Combine( m_strDir, "none.tbk" );
             Assert.False( client.savenetfile() );
             Assert.Equal( "バックアップファイルが見つかりません", client.errorMsg );
+
+            // 他のプログラムが開いているファイル
+            client.srcPath = WriteFile( "locked.tbk", Sample( "使用中" ) );
+            using( FileStream locked = new FileStream( client.srcPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None ) ) {
+                Assert.False( client.savenetfile() );
+                Assert.Equal( "ファイルの暗号化・圧縮に失敗しました", client.errorMsg );
+            }
+            Assert.False( File.Exists( Path.Combine( m_strDir, "locked.ang" ) ) );
 
             // 圧縮できないデータは暗号化後に ANGMAXSIZE を超える
             byte[] data = new byte[ 15 * 1024 * 1024 ];
