@@ -266,8 +266,7 @@ namespace TBNetlib {
             valList[ 5 ]   = now.ToString( "yyyy/MM/dd HH:mm:ss" );
 
             keyList[ 6 ]   = "fileLength";
-            System.IO.FileInfo ojb = new System.IO.FileInfo( strFilePath );
-            valList[ 6 ]   = ojb.Length.ToString();
+            valList[ 6 ]   = lngFileSize.ToString();
 
             keyList[ 7 ]   = "encryPass";
             valList[ 7 ]   = strPass;
