@@ -551,10 +551,8 @@ namespace TBNetlib {
                 byte[] buffer = new Byte[ BUFFER_SIZE ];
                 // 読み込んだファイルのサイズ
                 int readSize = 0;
-                int nUpSize = 0;
 
                 while( ( readSize = upFileStrm.Read( buffer, 0, buffer.Length ) ) != 0 ) {
-                    nUpSize += readSize;
                     reqStrm.Write( buffer, 0, readSize );
                 }
                 upFileStrm.Close();
@@ -606,7 +604,6 @@ namespace TBNetlib {
         }
         // バックアップファイルのリストをダウンロードする
         public SaveFile[] DownloadList( ref string strerror, string url, string[] keyList, string[] valList, int keyCount ) {
-            String strBoundary        = System.Environment.TickCount.ToString();
             System.Text.Encoding enc  = System.Text.Encoding.GetEncoding( "utf-8" );
 
             strerror = "";
@@ -796,7 +793,6 @@ namespace TBNetlib {
         public string CommandNetFile( string url, string[] keyList, string[] valList, int keyCount ) {
             string strRes = null;
 
-            String strBoundary        = System.Environment.TickCount.ToString();
             System.Text.Encoding enc  = System.Text.Encoding.GetEncoding( "utf-8" );
 
             String strError = "";
@@ -864,7 +860,6 @@ namespace TBNetlib {
         // 有効期限を求める
         public string GetEndDate( ref string strEndDate, string url, string[] keyList, string[] valList, int keyCount ) {
             string strRes = null;
-            String strBoundary        = System.Environment.TickCount.ToString();
             System.Text.Encoding enc  = System.Text.Encoding.GetEncoding( "utf-8" );
 
             String strError = null;
