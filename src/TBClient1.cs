@@ -637,19 +637,19 @@ namespace TBNetlib {
                 using( System.IO.Stream stream = resp.GetResponseStream() ) {
                     ms = new MemoryStream();
                     byte[] readBytes = new byte[ 1024 ];
-                    int totalBytes;
+                    int readBytesSize;
 
                     do {
-                        totalBytes = stream.Read( readBytes, 0, readBytes.Length );
-                        ms.Write( readBytes, 0, totalBytes );
-                    } while( totalBytes > 0 );
+                        readBytesSize = stream.Read( readBytes, 0, readBytes.Length );
+                        ms.Write( readBytes, 0, readBytesSize );
+                    } while( readBytesSize > 0 );
                 }
 
                 ms.Seek( 0, System.IO.SeekOrigin.Begin );
-                SaveFile[] res0 = null;
+                SaveFile[] fileList = null;
                 try {
                     DataContractJsonSerializer ds = new DataContractJsonSerializer( typeof( SaveFile[] ) );
-                    res0 = (SaveFile[])ds.ReadObject( ms );
+                    fileList = (SaveFile[])ds.ReadObject( ms );
                 }
                 catch( System.Runtime.Serialization.SerializationException ) {
                     ms.Seek( 0, System.IO.SeekOrigin.Begin );
@@ -685,11 +685,11 @@ namespace TBNetlib {
                     ms.Close();
                     return null;
                 }
-                if( res0 == null ) {
+                if( fileList == null ) {
                     return null;
                 }
 
-                return res0;
+                return fileList;
             }
             catch {
                 strerror = ERRSTR_NETWORK;
@@ -728,7 +728,7 @@ namespace TBNetlib {
                 System.IO.Stream stream         = resp.GetResponseStream();
 
                 // 出力ファイルを開く
-                using System.IO.FileStream upFileStrm = new System.IO.FileStream( filename, System.IO.FileMode.Create, System.IO.FileAccess.Write );
+                using System.IO.FileStream outFileStrm = new System.IO.FileStream( filename, System.IO.FileMode.Create, System.IO.FileAccess.Write );
                 // Streamを読み込むためのbyte配列
                 byte[]      readBytes            = new byte[ 1024 ];
                 // Streamを読み込み、ファイルストリームにバイナリ出力
@@ -738,10 +738,10 @@ namespace TBNetlib {
                     if( readBytesSize == 0 ) {
                         break;
                     }
-                    upFileStrm.Write( readBytes, 0, readBytesSize );
+                    outFileStrm.Write( readBytes, 0, readBytesSize );
                 }
 
-                upFileStrm.Close();
+                outFileStrm.Close();
                 stream.Close();
 
                 // エラー文字列編集
